@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Needleforge.Data;
-using Needleforge.HeroComponents.Attacks;
-using Needleforge.RegistrationCallbacks;
-using Needleforge.Utilities;
 using UnityEngine;
 using BepInEx.Logging;
 

@@ -420,7 +420,7 @@ namespace CrestComposition
 
         /// <summary>
         /// Non-vanilla sources never match. Vanilla sources match a crest by ordinal name against
-        /// the catalog's alternate names.
+        /// the catalog's crest name and alternate names.
         /// </summary>
         private static bool IsSourceCrest(AttackSource source, ToolCrest crest)
         {
@@ -429,7 +429,12 @@ namespace CrestComposition
                 return false;
             }
 
-            foreach (string name in VanillaCrestCatalog.Get(source.VanillaType.Value).AlternateToolCrestNames)
+            VanillaCrestInfo info = VanillaCrestCatalog.Get(source.VanillaType.Value);
+            if (string.Equals(crest.name, info.ToolCrestName, StringComparison.Ordinal))
+            {
+                return true;
+            }
+            foreach (string name in info.AlternateToolCrestNames)
             {
                 if (string.Equals(crest.name, name, StringComparison.Ordinal))
                 {

@@ -235,3 +235,174 @@ public sealed class VanillaCrestInfo
         DownAttackAnimationClips = downAttackAnimationClips;
     }
 }
+
+/// <summary>
+/// The fixed table of vanilla crests: how each one is found on the hero, and which FSM routes,
+/// variables and clips its attacks use.
+/// </summary>
+public static class VanillaCrestCatalog
+{
+    /// <summary>ActiveRoot name of the Warrior crest's rage ConfigGroup among the hero's special configs.</summary>
+    private const string WarriorRageActiveRootName = "Warrior_Rage_Cloak";
+
+    private static readonly System.Predicate<string> _dashClips =
+        clipName => clipName.StartsWith("Dash Attack", System.StringComparison.Ordinal);
+
+    /// <summary>Hunter comes first; the order is the order sources are offered and cloned in.</summary>
+    public static IReadOnlyDictionary<VanillaCrestType, VanillaCrestInfo> All { get; } =
+        new System.Collections.ObjectModel.ReadOnlyDictionary<VanillaCrestType, VanillaCrestInfo>(
+            new Dictionary<VanillaCrestType, VanillaCrestInfo>
+            {
+                [VanillaCrestType.Hunter] = new(VanillaCrestType.Hunter, "Hunter", ["Hunter_v2", "Hunter_v3"],
+                    "Hunter_Cloak", "Default", HeroControllerConfig.DownSlashTypes.DownSpike, string.Empty, string.Empty,
+                    [new("DownSpike", null, true, false)], ["DownSpike Antic", "DownSpike"]),
+                [VanillaCrestType.Warrior] = new(VanillaCrestType.Warrior, "Warrior", [],
+                    "Warrior_Cloak", "WarriorAttack", HeroControllerConfig.DownSlashTypes.Slash, string.Empty, string.Empty,
+                    [new("DownSlash", null, true, false)], ["DownSlash"]),
+                [VanillaCrestType.Reaper] = new(VanillaCrestType.Reaper, "Reaper", [],
+                    "Reaper_Cloak", "ReaperAttack", HeroControllerConfig.DownSlashTypes.Slash, string.Empty, string.Empty,
+                    [new("DownSlash", null, true, false), new("DownSlashAlt", null, false, true)], ["DownSlash", "DownSlashAlt"]),
+                [VanillaCrestType.Wanderer] = new(VanillaCrestType.Wanderer, "Wanderer", [],
+                    "Wanderer_Cloak", "WandererAttack", HeroControllerConfig.DownSlashTypes.Slash, string.Empty, string.Empty,
+                    [new("DownSlash", null, true, true)], ["DownSlash"]),
+                [VanillaCrestType.Witch] = new(VanillaCrestType.Witch, "Witch", [],
+                    "Witch_Cloak", "WitchAttack", HeroControllerConfig.DownSlashTypes.Custom, "WITCH DOWNSLASH", "Witch Antic",
+                    [new("DownSlash", "Witch DownSlash", true, false), new("Followup Slash", "Witch Followup Slash", false, false)],
+                    ["DownSlash", "Followup Slash"]),
+                [VanillaCrestType.Toolmaster] = new(VanillaCrestType.Toolmaster, "Toolmaster", [],
+                    "Toolmaster_Cloak", "ToolmasterAttack", HeroControllerConfig.DownSlashTypes.DownSpike, string.Empty, string.Empty,
+                    [new("DownSpike", null, true, false)], ["DownSpike"]),
+                [VanillaCrestType.Spell] = new(VanillaCrestType.Spell, "Spell", [],
+                    "Spell_Cloak", "SpellAttack", HeroControllerConfig.DownSlashTypes.Custom, "SHAMAN DOWNSLASH", "Shaman Antic",
+                    [new("DownSlash", "Shaman DownSlash", true, false), new("Shaman_blade_cast_effect DownSlash", null, false, false)],
+                    ["DownSlash", "Shaman Cast"]),
+            });
+
+    public static IReadOnlyList<string> NeutralAttackAnimationClips { get; } =
+        ["Slash", "SlashAlt", "WallSlash", "Taunt", "Charge Slash"];
+
+    public static IReadOnlyList<string> UpAttackAnimationClips { get; } = ["UpSlash", "UpSlashAlt"];
+
+    /// <summary>Every vanilla FSM variable that points at a vanilla attack object.</summary>
+    public static IReadOnlyList<string> AllVanillaCrestAttackVariables { get; } =
+    [
+        "Dash Stab", "Dash Stab Alt", "Wanderer Combo Slash",
+        "Charge Slash Warrior", "Charge Slash Reaper", "Charge Slash Witch", "Charge Slash Shaman",
+        "Witch DownSlash", "Witch Followup Slash", "Shaman DownSlash",
+    ];
+
+    /// <summary>Needleforge crests use their own ChargeSlash through the shared vanilla state.</summary>
+    public static ChargedSlashRoute CrossModChargedSlashRoute { get; } = new("Charge Slash", false, null);
+
+    public static DashAttackRoute CrossModDashAttackRoute { get; } = new("Set Attack Multiple", _dashClips);
+
+    public static VanillaCrestInfo Get(VanillaCrestType crestType) => All[crestType];
+
+    public static ChargedSlashRoute GetChargedSlashRoute(VanillaCrestType crestType)
+    {
+        switch (crestType)
+        {
+            case VanillaCrestType.Warrior:
+            case VanillaCrestType.Reaper:
+            case VanillaCrestType.Witch:
+                return NamedChargeRoute(crestType + " Charge Slash", "Charge Slash " + crestType);
+            case VanillaCrestType.Spell:
+                return NamedChargeRoute("Shaman Charge Slash", "Charge Slash Shaman");
+            default:
+                // Hunter, Wanderer and Toolmaster share the state that swings the group's own ChargeSlash.
+                return new ChargedSlashRoute("Charge Slash", true, null);
+        }
+    }
+
+    public static DashAttackRoute GetDashAttackRoute(VanillaCrestType crestType)
+    {
+        string entryState = crestType + " Dash";
+        return crestType == VanillaCrestType.Wanderer
+            ? new DashAttackRoute(
+                entryState,
+                clipName => _dashClips(clipName) || clipName.StartsWith("Wanderer Combo", System.StringComparison.Ordinal),
+                new FsmAttackObjectBinding("Wanderer Combo Slash", "Wanderer Combo Slash"))
+            : new DashAttackRoute(entryState, _dashClips);
+    }
+
+    /// <summary>
+    /// The hero's ConfigGroup whose ActiveRoot and Config carry the row's names, or null.
+    /// </summary>
+    public static HeroController.ConfigGroup? FindVanillaConfigGroup(HeroController hc, VanillaCrestType crestType)
+    {
+        VanillaCrestInfo info = Get(crestType);
+        return FindGroup(hc?.configs, group =>
+            group.ActiveRoot.name == info.ActiveRootName && group.Config != null && group.Config.name == info.ConfigName);
+    }
+
+    public static HeroController.ConfigGroup? FindWarriorRageGroup(HeroController hc) =>
+        FindGroup(hc?.specialConfigs, group => group.ActiveRoot.name == WarriorRageActiveRootName);
+
+    /// <summary>A new list on every call: the ActiveRoot of every vanilla group, rage included.</summary>
+    public static List<Transform> GetAllVanillaActiveRoots(HeroController hc)
+    {
+        var roots = new List<Transform>();
+        foreach (VanillaCrestType crestType in All.Keys)
+        {
+            AddRoot(roots, FindVanillaConfigGroup(hc, crestType)?.ActiveRoot);
+        }
+        AddRoot(roots, FindWarriorRageGroup(hc)?.ActiveRoot);
+        return roots;
+    }
+
+    /// <summary>
+    /// A new list on every call: the vanilla ActiveRoots plus every object under "Attacks" that a
+    /// vanilla route borrows. The composed crest's own root is never named by a route.
+    /// </summary>
+    public static List<Transform> GetAllVanillaAttackRoots(HeroController hc)
+    {
+        List<Transform> roots = GetAllVanillaActiveRoots(hc);
+        Transform? attacks = hc.transform.Find("Attacks");
+        foreach (VanillaCrestType crestType in All.Keys)
+        {
+            ChargedSlashRoute charged = GetChargedSlashRoute(crestType);
+            if (charged.ChargeSlashObjectName is not null)
+            {
+                AddRoot(roots, attacks?.Find(charged.ChargeSlashObjectName)?.gameObject);
+            }
+            foreach (FsmAttackObjectBinding binding in charged.Bindings)
+            {
+                AddRoot(roots, attacks?.Find(binding.AttacksPath)?.gameObject);
+            }
+            foreach (FsmAttackObjectBinding binding in GetDashAttackRoute(crestType).Bindings)
+            {
+                AddRoot(roots, attacks?.Find(binding.AttacksPath)?.gameObject);
+            }
+        }
+        return roots;
+    }
+
+    private static ChargedSlashRoute NamedChargeRoute(string entryState, string chargeObjectName) =>
+        new(entryState, true, chargeObjectName, new FsmAttackObjectBinding(chargeObjectName, chargeObjectName));
+
+    private static HeroController.ConfigGroup? FindGroup(
+        HeroController.ConfigGroup[]? groups,
+        System.Predicate<HeroController.ConfigGroup> matches)
+    {
+        if (groups == null)
+        {
+            return null;
+        }
+        foreach (HeroController.ConfigGroup group in groups)
+        {
+            if (group != null && group.ActiveRoot != null && matches(group))
+            {
+                return group;
+            }
+        }
+        return null;
+    }
+
+    private static void AddRoot(List<Transform> roots, GameObject? root)
+    {
+        if (root != null && !roots.Contains(root.transform))
+        {
+            roots.Add(root.transform);
+        }
+    }
+}
