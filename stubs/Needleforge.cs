@@ -114,6 +114,7 @@ namespace Needleforge
             GameObject go = NewObject(name, parent);
             go.AddComponent<DamageEnemies>();
             go.AddComponent<tk2dSprite>();
+            go.AddComponent<SpriteRenderer>();
             go.AddComponent<NailSlash>().AttackStarting += attack.OnAttackStarting;
             attack.GameObject = go;
             return go;
