@@ -160,10 +160,6 @@ public class HeroController : MonoBehaviour
     public HeroNailImbuement NailImbuement;
     public InputHandler inputHandler;
 
-    // Observable traces of the stand-in's no-op game effects.
-    public int cancelAttackCount;
-    public int rageEffectRestarts;
-    public float frost;
 
     public bool IsWandererLucky
     {
@@ -254,14 +250,14 @@ public class HeroController : MonoBehaviour
         }
     }
 
-    public void CancelAttack() => cancelAttackCount++;
+    public void CancelAttack() { }
     public void ResetAllCrestState()
     {
         warriorState = default;
         reaperState = default;
     }
-    public void AddFrost(float amount) => frost += amount;
-    public void RestartWarriorRageEffect() => rageEffectRestarts++;
+    public void AddFrost(float amount) { }
+    public void RestartWarriorRageEffect() { }
     public int GetReaperPayout() => reaperPayout;
 
     private static bool IsEquipped(string crestName) => PlayerData.instance.CurrentCrestID == crestName;
@@ -336,9 +332,7 @@ public class CameraController : MonoBehaviour { }
 
 public class BrightnessEffect : MonoBehaviour
 {
-    public int fadeCount;
-
-    public void ExtraEffectFadeTo(float brightness, float contrast, float fadeTime, float delay) => fadeCount++;
+    public void ExtraEffectFadeTo(float brightness, float contrast, float fadeTime, float delay) { }
 }
 
 public class HeroNailImbuement : MonoBehaviour
@@ -452,9 +446,7 @@ public static class StatusVignette
 {
     public enum StatusTypes { Warrior }
 
-    public static readonly List<StatusTypes> AddedStatuses = new();
-
-    public static void AddStatus(StatusTypes status) => AddedStatuses.Add(status);
+    public static void AddStatus(StatusTypes status) { }
 }
 
 public static class EventRegister

@@ -37,7 +37,6 @@ namespace HutongGames.PlayMaker
         public GameObject GameObject => Owner != null ? Owner.gameObject : null;
         public FsmState[] States { get; set; } = [];
         public FsmTransition[] GlobalTransitions { get; set; } = [];
-        public FsmEvent[] Events { get; set; } = [];
         public FsmVariables Variables { get; set; } = new();
         public string StartState { get; set; }
         public FsmState ActiveState { get; private set; }
@@ -76,12 +75,6 @@ namespace HutongGames.PlayMaker
                 : GetState(transition.ToState);
             if (target != null)
                 Enter(target);
-        }
-
-        public void SetState(string stateName)
-        {
-            if (GetState(stateName) is FsmState state)
-                Enter(state);
         }
 
         public void Update()
@@ -239,8 +232,7 @@ namespace HutongGames.PlayMaker
         protected NamedVariable() { }
         protected NamedVariable(string name) => Name = name;
 
-        public string Name { get => name; set { name = value; UseVariable = !string.IsNullOrEmpty(value); } }
-        public bool UseVariable { get; set; }
+        public string Name { get => name; set => name = value; }
     }
 
     public class FsmGameObject : NamedVariable

@@ -542,7 +542,6 @@ public record struct Vector3(float x, float y, float z = 0f)
     public static Vector3 one => new(1f, 1f, 1f);
     public static Vector3 up => new(0f, 1f, 0f);
     public static Vector3 right => new(1f, 0f, 0f);
-    public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -556,11 +555,6 @@ public record struct Quaternion(float x, float y, float z, float w)
 
     // Unity's order: around z, then x, then y.
     public static Quaternion Euler(float x, float y, float z) => Axis(0f, 1f, 0f, y) * Axis(1f, 0f, 0f, x) * Axis(0f, 0f, 1f, z);
-
-    public Vector3 eulerAngles => new(
-        Degrees(MathF.Asin(Math.Clamp(-2f * (y * z - w * x), -1f, 1f))),
-        Degrees(MathF.Atan2(2f * (x * z + w * y), 1f - 2f * (x * x + y * y))),
-        Degrees(MathF.Atan2(2f * (x * y + w * z), 1f - 2f * (x * x + z * z))));
 
     public static Quaternion operator *(Quaternion a, Quaternion b) => new(
         a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
@@ -580,12 +574,6 @@ public record struct Quaternion(float x, float y, float z, float w)
     {
         float half = degrees * Mathf.Deg2Rad / 2f, s = MathF.Sin(half);
         return new(ax * s, ay * s, az * s, MathF.Cos(half));
-    }
-
-    private static float Degrees(float radians)
-    {
-        float d = radians * Mathf.Rad2Deg % 360f;
-        return d < 0f ? d + 360f : d;
     }
 }
 
@@ -610,8 +598,6 @@ public static class Mathf
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
     public static float Abs(float f) => MathF.Abs(f);
-    public static bool Approximately(float a, float b) => MathF.Abs(a - b) <= 1e-5f * MathF.Max(1f, MathF.Max(MathF.Abs(a), MathF.Abs(b)));
-    public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
 }
 
 public static class Random
