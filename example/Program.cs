@@ -13,9 +13,8 @@ using UnityEngine;
 
 var logger = new ManualLogSource("Example");
 
-// Host: BepInEx loads Needleforge and the Void crest mod.
+// Host: BepInEx loads Needleforge.
 new GameObject("Needleforge").AddComponent<NeedleforgePlugin>();
-new GameObject("Void Crest").AddComponent<VoidCrest.VoidCrestPlugin>();
 
 // Another mod's crest with attacks of its own.
 CrestData needle = NeedleforgePlugin.AddCrest("Needle");
@@ -33,6 +32,11 @@ CrestData crest = NeedleforgePlugin.AddCrest("Composed");
 var composer = new CrestMovesetComposer(crest, VanillaCrestType.Warrior, VanillaCrestType.Reaper, VanillaCrestType.Witch, logger);
 composer.OnMovesetInitialized += () => Console.WriteLine("> moveset initialized");
 Console.WriteLine("> sources: " + string.Join(", ", AttackSourceCatalog.GetAvailable(logger).Select(source => source.Id)));
+composer.SetBindOutcome("Void");
+Console.WriteLine($"> no Void crest loaded yet: outcome {composer.BindOutcome.ActiveOutcomeId}");
+
+// Host: BepInEx loads the Void crest mod.
+new GameObject("Void Crest").AddComponent<VoidCrest.VoidCrestPlugin>();
 
 // Host: the hero wakes and starts, and the player equips the composed crest.
 HeroController hc = HeroFactory.CreateHero();
