@@ -55,7 +55,7 @@ public static class HeroFactory
         typeof(NailAttackBase).GetField("activateOnSlash", BindingFlags.Instance | BindingFlags.NonPublic);
 
     // One ToolCrest per vanilla crest, shared by every hero the factory builds.
-    public static IReadOnlyDictionary<string, ToolCrest> VanillaCrests { get; } = Crests.ToDictionary(name => name, name =>
+    private static readonly IReadOnlyDictionary<string, ToolCrest> VanillaCrests = Crests.ToDictionary(name => name, name =>
     {
         ToolCrest crest = ScriptableObject.CreateInstance<ToolCrest>();
         crest.name = name;

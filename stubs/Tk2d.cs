@@ -66,8 +66,6 @@ public class tk2dSpriteAnimator : MonoBehaviour
         _framesLeft = 3;
     }
 
-    public void Stop() => Playing = false;
-
     private void Update()
     {
         if (Playing && --_framesLeft <= 0) Playing = false;
