@@ -231,7 +231,6 @@ public static class HeroFactory
         foreach (string variable in new[] { "Dash Stab", "Dash Stab Alt", "Dash Stab Crt", "Wanderer Combo Slash" })
             fsm.GetGameObjectVariable(variable);
         fsm.GetGameObjectVariable("Wanderer Combo Slash").Value = attacks.Find("Wanderer Combo Slash").gameObject;
-        fsm.GetStringVariable("Attack Child Name").Value = "Stab";
         fsm.GetObjectVariable("Clip");
         fsm.GetIntVariable("Attack Step");
         fsm.GetIntVariable("Attack Steps");
@@ -247,12 +246,14 @@ public static class HeroFactory
             On(fsm, crest + " Dash", "FINISHED", "Set Attack Multiple");
             On(fsm, crest + " Dash", "CANCEL", "Regain Control Normal");
         }
-        Do(fsm, "Set Attack Multiple", new FindChild
-        {
-            gameObject = Target(fsm, "Dash Stab"),
-            childName = fsm.GetStringVariable("Attack Child Name"),
-            storeResult = fsm.GetGameObjectVariable("Dash Stab Crt"),
-        });
+        Do(fsm, "Set Attack Multiple",
+            new SetStringValue { stringVariable = fsm.GetStringVariable("Attack Child Name"), stringValue = new FsmString { Value = "Stab" } },
+            new FindChild
+            {
+                gameObject = Target(fsm, "Dash Stab"),
+                childName = fsm.GetStringVariable("Attack Child Name"),
+                storeResult = fsm.GetGameObjectVariable("Dash Stab Crt"),
+            });
         On(fsm, "Set Attack Multiple", "FINISHED", "Attack Dash Start");
         Do(fsm, "Attack Dash Start",
             new PlayAudioEvent { gameObject = Target(fsm, "Dash Stab Crt"), audioClip = fsm.GetObjectVariable("Clip") },

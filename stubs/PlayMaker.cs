@@ -352,6 +352,18 @@ namespace HutongGames.PlayMaker.Actions
         }
     }
 
+    public class SetStringValue : FsmStateAction
+    {
+        public FsmString stringVariable;
+        public FsmString stringValue;
+
+        public override void OnEnter()
+        {
+            stringVariable.Value = stringValue.Value;
+            Finish();
+        }
+    }
+
     public class SetBoolValue : FsmStateAction
     {
         public FsmBool boolVariable;

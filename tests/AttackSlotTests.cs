@@ -106,6 +106,10 @@ public class AttackSlotTests
         Assert.Equal("Needle_DashStab", s.Slots.DashStab.name);
         Assert.True(step.activeSelf);
         Assert.Same(Scene.NeedleDashSound, step.GetComponent<AudioSource>().lastPlayed);
+
+        s.Composer.SetDashAttack(VanillaCrestType.Toolmaster);
+        s.Fsm("Sprint").SendEvent("DASH ATTACK");
+        Assert.True(s.Slots.DashStab.transform.Find("Stab").gameObject.activeSelf);
     }
 
     [Fact]

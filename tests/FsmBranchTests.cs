@@ -44,8 +44,8 @@ public class FsmBranchTests
         Assert.Same(s.Crest.ToolCrest, ((CheckIfCrestEquipped)copy.EntryState.Actions[0]).Crest.Value);
         FsmStateAction[] findStep = copy.StateMap["Set Attack Multiple"].Actions;
         Assert.DoesNotContain(findStep, action => action is LambdaAction);
-        Assert.Same(stab, ((FindChild)findStep[0]).gameObject.GameObject);
-        Assert.Equal("Dash Stab", ((FindChild)sprint.GetState("Set Attack Multiple").Actions[0]).gameObject.GameObject.Name);
+        Assert.Same(stab, ((FindChild)findStep[1]).gameObject.GameObject);
+        Assert.Equal("Dash Stab", ((FindChild)sprint.GetState("Set Attack Multiple").Actions[1]).gameObject.GameObject.Name);
 
         Assert.True(Verify(s, copy.CopiedStates).Passed);
         (bool passed, List<string> log) = Verify(s, [sprint.GetState("Warrior Dash"), sprint.GetState("Set Attack Multiple")]);
