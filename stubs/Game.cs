@@ -64,9 +64,9 @@ namespace HutongGames.PlayMaker.Actions
     }
 }
 
-public enum NailElements { None, Fire, Poison }
+public enum NailElements { None }
 public enum AttackTypes { Nail, Generic, Spell }
-public enum HitSilkGeneration { Full, FirstHit, None }
+public enum HitSilkGeneration { Full, None }
 public enum EventRegisterEvents { WarriorRageStarted }
 
 public class HeroControllerConfig : ScriptableObject
@@ -89,7 +89,6 @@ public class HeroControllerConfig : ScriptableObject
     public bool downspikeThrusts;
     public float downspikeSpeed;
     public Vector2 downspikeVelocity;
-    public Vector2 downspikeAcceleration;
     public GameObject downspikeBurstEffect;
 
     protected float attackDuration;
@@ -140,7 +139,7 @@ public class HeroController : MonoBehaviour
     public ConfigGroup CurrentConfigGroup { get; private set; }
 
     // The live slashes, taken from the current config group.
-    public NailSlash normalSlash, alternateSlash, wallSlash, upSlash, altUpSlash, downSlash;
+    public NailSlash normalSlash, upSlash, downSlash;
     public float attackDuration;
     public float wandererDashComboWindowTimer;
 
@@ -208,10 +207,7 @@ public class HeroController : MonoBehaviour
     {
         CurrentConfigGroup = config;
         normalSlash = Pick(overrideGroup?.NormalSlash, config?.NormalSlash);
-        alternateSlash = Pick(overrideGroup?.AlternateSlash, config?.AlternateSlash);
-        wallSlash = Pick(overrideGroup?.WallSlash, config?.WallSlash);
         upSlash = Pick(overrideGroup?.UpSlash, config?.UpSlash);
-        altUpSlash = Pick(overrideGroup?.AltUpSlash, config?.AltUpSlash);
         downSlash = Pick(overrideGroup?.DownSlash, config?.DownSlash);
         FsmVariables sprint = sprintFSM != null ? sprintFSM.FsmVariables : null;
         if (sprint?.FindFsmGameObject("Dash Stab") is FsmGameObject dashStab)
@@ -318,9 +314,7 @@ public class HeroControllerStates
 
 public class HeroAnimationController : MonoBehaviour
 {
-    public HeroControllerConfig heroControllerConfig;
-
-    public void SetHeroControllerConfig(HeroControllerConfig config) => heroControllerConfig = config;
+    public void SetHeroControllerConfig(HeroControllerConfig config) { }
 }
 
 public class GameManager : MonoBehaviour
@@ -394,7 +388,7 @@ public class ToolItem : ScriptableObject
 
 public static class ToolItemManager
 {
-    public enum ReplenishMethod { QuickCraft, Bench }
+    public enum ReplenishMethod { QuickCraft }
 
     // True when the player has tools to replenish; with doReplenish they are refilled.
     public static bool TryReplenishTools(bool doReplenish, ReplenishMethod method)

@@ -91,7 +91,6 @@ public static class HeroFactory
         hc.crestAttacksFSM = BuildCrestAttacks(hero, attacks);
         BuildBind(hero);
 
-        hc.AnimCtrl.SetHeroControllerConfig(hc.crestConfig);
         hc.SetConfigGroup(groups[0], groups[0]);
         PlayerData.instance.CurrentCrestID = "Hunter";
         hero.SetActive(true);
@@ -125,7 +124,6 @@ public static class HeroFactory
         config.downspikeThrusts = spikes;
         config.downspikeSpeed = 30f - i;
         config.downspikeVelocity = new Vector2(-config.downspikeSpeed, -config.downspikeSpeed);
-        config.downspikeAcceleration = new Vector2(0f, -i);
         config.downspikeBurstEffect = spikes ? NewChild(crest + " Downspike Burst", hero, false) : null;
         config.SetStandInTimings(0.35f + 0.01f * i, 0.1f + 0.01f * i, 0.4f + 0.01f * i, 1.5f + 0.1f * i,
             0.2f + 0.01f * i, 0.2f + 0.02f * i, 30f + i, 10f + i, i % 2 == 1);

@@ -315,7 +315,6 @@ namespace Needleforge.Data
             downspikeThrusts = thrusts;
             downspikeSpeed = speed;
             downspikeVelocity = velocity;
-            downspikeAcceleration = acceleration;
             downspikeBurstEffect = burstEffect;
         }
     }

@@ -205,10 +205,8 @@ namespace HutongGames.PlayMaker
         public bool Enabled { get; set; } = true;
         public Fsm Fsm { get; set; }
         public FsmState State { get; set; }
-        public GameObject Owner => Fsm?.GameObject;
         public bool Finished { get; set; }
 
-        public virtual void Reset() { }
         public virtual void OnEnter() { }
         public virtual void OnUpdate() { }
         public virtual void OnExit() { }
@@ -229,51 +227,36 @@ namespace HutongGames.PlayMaker
     {
         private string name = "";
 
-        protected NamedVariable() { }
-        protected NamedVariable(string name) => Name = name;
-
         public string Name { get => name; set => name = value; }
     }
 
     public class FsmGameObject : NamedVariable
     {
-        public FsmGameObject() { }
-        public FsmGameObject(string name) : base(name) { }
         public GameObject Value { get; set; }
     }
 
     public class FsmObject : NamedVariable
     {
-        public FsmObject() { }
-        public FsmObject(string name) : base(name) { }
         public UnityEngine.Object Value { get; set; }
     }
 
     public class FsmInt : NamedVariable
     {
-        public FsmInt() { }
-        public FsmInt(string name) : base(name) { }
         public int Value { get; set; }
     }
 
     public class FsmFloat : NamedVariable
     {
-        public FsmFloat() { }
-        public FsmFloat(string name) : base(name) { }
         public float Value { get; set; }
     }
 
     public class FsmBool : NamedVariable
     {
-        public FsmBool() { }
-        public FsmBool(string name) : base(name) { }
         public bool Value { get; set; }
     }
 
     public class FsmString : NamedVariable
     {
-        public FsmString() { }
-        public FsmString(string name) : base(name) { }
         public string Value { get; set; } = "";
     }
 

@@ -9,8 +9,6 @@ public class tk2dSpriteAnimationClip
 {
     public string name;
 
-    public tk2dSpriteAnimationClip() { }
-
     public tk2dSpriteAnimationClip(string name) => this.name = name;
 }
 
@@ -23,7 +21,6 @@ public class tk2dSpriteAnimation : MonoBehaviour
     private class AnimationInfo
     {
         public tk2dSpriteAnimationClip clip;
-        public int index;
     }
 
     // Rebuilds the lookup only while it is marked invalid; the first clip of a name wins.
@@ -33,7 +30,7 @@ public class tk2dSpriteAnimation : MonoBehaviour
         lookup = new Dictionary<string, AnimationInfo>();
         for (int i = 0; clips != null && i < clips.Length; i++)
         {
-            if (!string.IsNullOrEmpty(clips[i]?.name)) lookup.TryAdd(clips[i].name, new AnimationInfo { clip = clips[i], index = i });
+            if (!string.IsNullOrEmpty(clips[i]?.name)) lookup.TryAdd(clips[i].name, new AnimationInfo { clip = clips[i] });
         }
         isValid = true;
     }

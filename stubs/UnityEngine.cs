@@ -54,8 +54,6 @@ public class Object
     public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
         GameObject.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
 
-    public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null);
-
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null);
 
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
@@ -480,8 +478,6 @@ public class AudioSource : Behaviour
 
     public AudioClip lastPlayed { get; private set; }
 
-    public void Play() => lastPlayed = clip;
-
     public void PlayOneShot(AudioClip clip) => lastPlayed = clip;
 }
 
@@ -498,14 +494,10 @@ public class ScriptableObject : Object
 // The frame loop: Start, Update, coroutines, LateUpdate, then the deferred Destroys.
 public static class StandInPlayerLoop
 {
-    public static float DeltaTime = 1f / 60f;
     public static int FrameCount;
-    internal static float Elapsed;
 
-    public static void Step(float deltaTime = 1f / 60f)
+    public static void Step()
     {
-        DeltaTime = deltaTime;
-        Elapsed += deltaTime;
         FrameCount++;
         foreach (MonoBehaviour behaviour in Behaviours()) behaviour.RunStart();
         foreach (MonoBehaviour behaviour in Behaviours()) behaviour.RunMessage("Update");
@@ -518,30 +510,14 @@ public static class StandInPlayerLoop
         GameObject.Live.ToArray().SelectMany(g => g.components.OfType<MonoBehaviour>()).ToArray();
 }
 
-public static class Time
-{
-    public static float deltaTime => StandInPlayerLoop.DeltaTime;
-    public static float time => StandInPlayerLoop.Elapsed;
-}
-
 public record struct Vector2(float x, float y)
 {
     public static Vector2 zero => default;
-    public static Vector2 one => new(1f, 1f);
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => a * d;
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
-    public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
 }
 
 public record struct Vector3(float x, float y, float z = 0f)
 {
-    public static Vector3 zero => default;
     public static Vector3 one => new(1f, 1f, 1f);
-    public static Vector3 up => new(0f, 1f, 0f);
-    public static Vector3 right => new(1f, 0f, 0f);
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -583,7 +559,6 @@ public record struct Color(float r, float g, float b, float a = 1f)
     public static Color red => new(1f, 0f, 0f);
     public static Color green => new(0f, 1f, 0f);
     public static Color blue => new(0f, 0f, 1f);
-    public static Color clear => new(0f, 0f, 0f, 0f);
 }
 
 public static class Mathf
@@ -591,13 +566,9 @@ public static class Mathf
     public const float Rad2Deg = 180f / MathF.PI;
     public const float Deg2Rad = MathF.PI / 180f;
     public static int Max(int a, int b) => Math.Max(a, b);
-    public static float Max(float a, float b) => MathF.Max(a, b);
-    public static int Min(int a, int b) => Math.Min(a, b);
-    public static float Min(float a, float b) => MathF.Min(a, b);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
-    public static float Abs(float f) => MathF.Abs(f);
 }
 
 public static class Random

@@ -40,6 +40,8 @@ public class BindOutcomeTests
     public void EachOutcomeWritesItsOwnBindValues()
     {
         Composed s = Scene.Compose("Bind values");
+        s.Composer.SetBindOutcome(VanillaCrestType.Warrior);
+        Bind(s);
 
         s.Composer.SetBindOutcome(VanillaCrestType.Witch);
         FsmVariables bind = Bind(s);
