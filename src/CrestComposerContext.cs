@@ -473,6 +473,13 @@ internal sealed class CrestComposerContext
                     rebuilt[i] = target!;
                     continue;
                 }
+                // A target that is already cloned, this clone's own source included, points at
+                // that clone and keeps the resting state recorded for it.
+                if (_cloneBySource.TryGetValue(target, out GameObject? cloned) && cloned != null)
+                {
+                    rebuilt[i] = cloned;
+                    continue;
+                }
                 // External targets are cloned too, so the clone's slash activates its own copy
                 // rather than the source crest's object.
                 GameObject childClone = CloneOnce(hc, target, clone.name + "_" + target.name);

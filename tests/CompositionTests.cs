@@ -1,5 +1,6 @@
 using System.Linq;
 using CrestComposition;
+using HarmonyLib;
 using Needleforge;
 using UnityEngine;
 using Xunit;
@@ -31,6 +32,32 @@ public class CompositionTests
         Assert.NotNull(s.Config.DashSlashFsmEdit);
         Assert.NotNull(s.Config.DownSlashFsmEdit);
         Assert.True(s.Composer.LastSelfCheckPassed);
+    }
+
+    [Fact]
+    public void AnActivateOnSlashTargetThatIsAlreadyClonedKeepsItsState()
+    {
+        var harmony = new Harmony("tests.activate-on-slash");
+        harmony.Patch(AccessTools.Method(typeof(HeroController), "Awake"),
+            prefix: new HarmonyMethod(typeof(CompositionTests), nameof(PointReaperAltSlashAtItsSlash)));
+        try
+        {
+            Composed s = Scene.Compose("Slash targets", VanillaCrestType.Reaper);
+
+            Assert.Same(s.CloneNamed("Reaper_Slash"), s.Slots.NormalSlashObject);
+            Assert.True(s.Slots.NormalSlashObject.activeSelf);
+        }
+        finally
+        {
+            harmony.UnpatchAll("tests.activate-on-slash");
+        }
+    }
+
+    private static void PointReaperAltSlashAtItsSlash(HeroController __instance)
+    {
+        HeroController.ConfigGroup reaper = VanillaCrestCatalog.FindVanillaConfigGroup(__instance, VanillaCrestType.Reaper);
+        AccessTools.Field(typeof(NailAttackBase), "activateOnSlash").SetValue(
+            reaper.AlternateSlashObject.GetComponent<NailSlash>(), new[] { reaper.NormalSlashObject });
     }
 
     [Fact]
