@@ -234,7 +234,8 @@ public static class FsmBranchCopier
     ///   - CheckIfCrestEquipped.Crest        -> the custom ToolCrest, or null
     ///                                          when a source-crest predicate
     ///                                          is given and the current crest
-    ///                                          does not match it
+    ///                                          neither matches it nor is the
+    ///                                          custom ToolCrest already
     ///   - every FsmGameObject, FsmOwnerDefault (SpecifyGameObject) and
     ///     FsmGameObject[] field whose variable name is in the remap is
     ///     replaced by the remapped variable
@@ -257,11 +258,12 @@ public static class FsmBranchCopier
                 customToolCrest != null)
             {
                 // Without a predicate, the custom crest is always used. With a predicate, a crest
-                // that fails it or is missing becomes null.
+                // that fails it or is missing becomes null. A copy reused from an earlier call
+                // already holds the custom crest and keeps it.
                 var shouldRebindCrest =
                     isSourceCrest == null ||
                     (checkIfCrestEquipped.Crest?.Value is ToolCrest currentCrest &&
-                     isSourceCrest(currentCrest));
+                     (currentCrest == customToolCrest || isSourceCrest(currentCrest)));
 
                 // A new FsmObject is assigned instead of setting Value, so an instance shared with
                 // another action would not be changed.

@@ -73,6 +73,10 @@ public class FsmBranchTests
         Assert.Same(sprint.GetState("Attack Dash Start"), first.EntryState.Transitions[0].ToFsmState);
         Assert.Equal(["Q Attack Dash Start"], stopEntry.CopiedStates.Select(state => state.Name));
         Assert.Null(FsmBranchCopier.CopyBranch(sprint, "No Such State", "R", StopStates, remap, null));
+        System.Predicate<ToolCrest> isWarrior = crest => crest.name == "Warrior";
+        FsmBranchCopier.CopyBranch(sprint, "Warrior Dash", "W", StopStates, remap, s.Crest.ToolCrest, isWarrior);
+        CopiedFsmBranch recopied = FsmBranchCopier.CopyBranch(sprint, "Warrior Dash", "W", StopStates, remap, s.Crest.ToolCrest, isWarrior);
+        Assert.Same(s.Crest.ToolCrest, ((CheckIfCrestEquipped)recopied.EntryState.Actions[0]).Crest.Value);
     }
 
     [Fact]
