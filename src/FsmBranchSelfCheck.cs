@@ -158,6 +158,23 @@ public static class FsmBranchSelfCheck
                     continue;
                 }
 
+                // The copier rebinds FsmGameObject arrays too, so their items are audited alike.
+                if (value is FsmGameObject[] fsmGoArray)
+                {
+                    for (int i = 0; i < fsmGoArray.Length; i++)
+                    {
+                        if (fsmGoArray[i] == null) continue;
+                        AuditFsmGameObject(
+                            context,
+                            $"{field.Name}[{i}]",
+                            fsmGoArray[i],
+                            forbiddenVarSet,
+                            vanillaActiveRoots,
+                            violations);
+                    }
+                    continue;
+                }
+
                 if (value is GameObject unityGameObject)
                 {
                     // Unity overloads null comparison. A destroyed object still matches the
