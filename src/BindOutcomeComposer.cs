@@ -156,7 +156,7 @@ public sealed class BindOutcomeComposer
     private void ApplyOutcome(VanillaCrestType crestType, VoidBindBridge? voidBind)
     {
         // True when either the crest type or the bridge instance changed.
-        bool wasActive = _activeOutcome != crestType || !ReferenceEquals(_voidBind, voidBind);
+        bool outcomeChanged = _activeOutcome != crestType || !ReferenceEquals(_voidBind, voidBind);
         VoidBindBridge? previousVoidBind = _voidBind;
         // Stored before the hero check, so a choice made with no hero is applied later by
         // InitializeOnHeroAwake.
@@ -192,7 +192,7 @@ public sealed class BindOutcomeComposer
         }
         // Crest state is reset only on an actual change and only while the custom crest is
         // equipped.
-        if (wasActive && _context.IsCustomCrestEquipped(hc))
+        if (outcomeChanged && _context.IsCustomCrestEquipped(hc))
         {
             hc.ResetAllCrestState();
         }

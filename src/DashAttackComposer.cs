@@ -125,9 +125,9 @@ namespace CrestComposition
             configGroup.DashStabAlt = clones.StabAlt;
             // The chosen source's stab, alt stab and route objects form the active set out of all
             // slot clones.
-            List<GameObject> activeClips = new List<GameObject> { clones.Stab, clones.StabAlt };
-            activeClips.AddRange(clones.RouteObjects);
-            _context.ActivateSelection(_slotClones, activeClips.ToArray());
+            List<GameObject> activeObjects = new List<GameObject> { clones.Stab, clones.StabAlt };
+            activeObjects.AddRange(clones.RouteObjects);
+            _context.ActivateSelection(_slotClones, activeObjects.ToArray());
 
             // Timing fields are only overwritten when the source's config is found. Otherwise the
             // previous dash timing remains.

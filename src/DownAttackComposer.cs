@@ -95,9 +95,9 @@ public sealed class DownAttackComposer
     internal void InitializeOnHeroAwake()
     {
         var hc = HeroController.instance;
-        var frogPrefabGroup = _crestData.Moveset.ConfigGroup;
+        var configGroup = _crestData.Moveset.ConfigGroup;
         var heroConfig = _crestData.Moveset.HeroConfig;
-        if (hc == null || frogPrefabGroup == null || frogPrefabGroup.ActiveRoot == null || heroConfig == null)
+        if (hc == null || configGroup == null || configGroup.ActiveRoot == null || heroConfig == null)
         {
             _logger?.LogError(
                 $"[CrestComposition] Cannot initialize down-attack clones for '{_crestData.name}': " +
@@ -118,26 +118,26 @@ public sealed class DownAttackComposer
 
         // Destroy the default down-slash objects and clear every down-slash
         // reference before the clones are made.
-        CrestComposerContext.DestroyDefaultAttack(frogPrefabGroup.DownSlashObject);
-        CrestComposerContext.DestroyDefaultAttack(frogPrefabGroup.AltDownSlashObject);
+        CrestComposerContext.DestroyDefaultAttack(configGroup.DownSlashObject);
+        CrestComposerContext.DestroyDefaultAttack(configGroup.AltDownSlashObject);
 
         // Every down-slash field is nulled, so nothing keeps pointing at the destroyed defaults
         // when the active crest has no primary or alt clone.
-        frogPrefabGroup.DownSlashObject = null;
-        frogPrefabGroup.AltDownSlashObject = null;
-        frogPrefabGroup.Downspike = null;
-        frogPrefabGroup.AltDownspike = null;
-        frogPrefabGroup.DownSlash = null;
-        frogPrefabGroup.AltDownSlash = null;
-        frogPrefabGroup.DownSlashDamager = null;
-        frogPrefabGroup.AltDownSlashDamager = null;
+        configGroup.DownSlashObject = null;
+        configGroup.AltDownSlashObject = null;
+        configGroup.Downspike = null;
+        configGroup.AltDownspike = null;
+        configGroup.DownSlash = null;
+        configGroup.AltDownSlash = null;
+        configGroup.DownSlashDamager = null;
+        configGroup.AltDownSlashDamager = null;
 
         // ---- Clone every crest source's relevant children ---------------
         foreach (var info in VanillaCrestCatalog.All.Values)
         {
             // Every catalog crest is cloned, not only the active one, so ApplyDownAttack can
             // switch crests later without cloning anything.
-            CloneCrestDownAttackChildren(hc, frogPrefabGroup.ActiveRoot.transform, info);
+            CloneCrestDownAttackChildren(hc, configGroup.ActiveRoot.transform, info);
         }
 
         // This must run after all crests are cloned, because it looks up the Spell clones by child
@@ -148,12 +148,12 @@ public sealed class DownAttackComposer
         if (_primaryDownSlashByCrest.TryGetValue(_activeDownAttack, out var primary))
         {
             // On a miss, DownSlashObject stays null because it was cleared above.
-            frogPrefabGroup.DownSlashObject = primary;
+            configGroup.DownSlashObject = primary;
         }
 
         if (_altDownSlashByCrest.TryGetValue(_activeDownAttack, out var alt))
         {
-            frogPrefabGroup.AltDownSlashObject = alt;
+            configGroup.AltDownSlashObject = alt;
         }
 
         // ---- FSM EDIT ---------------------------------------------------
@@ -177,11 +177,11 @@ public sealed class DownAttackComposer
         _activeDownAttack = crestType;
 
         var hc = HeroController.instance;
-        var frogPrefabGroup = _crestData.Moveset.ConfigGroup;
+        var configGroup = _crestData.Moveset.ConfigGroup;
         var heroConfig = _crestData.Moveset.HeroConfig;
 
         // Do nothing until the FSM and clones have actually been built.
-        if (!_fsmInitialized || hc == null || frogPrefabGroup == null || heroConfig == null)
+        if (!_fsmInitialized || hc == null || configGroup == null || heroConfig == null)
         {
             return;
         }
@@ -233,14 +233,14 @@ public sealed class DownAttackComposer
 
         // TryGetValue leaves null on a miss, so a crest without clones clears both down-slash
         // objects.
-        frogPrefabGroup.DownSlashObject = activePrimaryDownSlash;
-        frogPrefabGroup.AltDownSlashObject = activeAltDownSlash;
-        frogPrefabGroup.Downspike = null;
-        frogPrefabGroup.AltDownspike = null;
-        frogPrefabGroup.DownSlash = null;
-        frogPrefabGroup.AltDownSlash = null;
-        frogPrefabGroup.DownSlashDamager = null;
-        frogPrefabGroup.AltDownSlashDamager = null;
+        configGroup.DownSlashObject = activePrimaryDownSlash;
+        configGroup.AltDownSlashObject = activeAltDownSlash;
+        configGroup.Downspike = null;
+        configGroup.AltDownspike = null;
+        configGroup.DownSlash = null;
+        configGroup.AltDownSlash = null;
+        configGroup.DownSlashDamager = null;
+        configGroup.AltDownSlashDamager = null;
 
         // The clip table is replaced before RefreshConfigGroup, which applies the table.
         _context.SetSlotClips(AttackSlot.Down, CollectDownAttackClips(hc, crestType));
@@ -454,11 +454,11 @@ public sealed class DownAttackComposer
         RegisterWitchCancelCleanup(fsm);
 
         // ---- Self-check -------------------------------------------------
-        var heroForSource = HeroController.instance;
+        var hc = HeroController.instance;
 
         // Without a hero, the self-check gets an empty root list.
-        var allRoots = heroForSource != null
-            ? VanillaCrestCatalog.GetAllVanillaActiveRoots(heroForSource)
+        var allRoots = hc != null
+            ? VanillaCrestCatalog.GetAllVanillaActiveRoots(hc)
             : new List<Transform>();
 
         LastSelfCheckPassed = FsmBranchSelfCheck.Verify(
@@ -519,23 +519,23 @@ public sealed class DownAttackComposer
     /// effect into the custom config. The downspike speed is used both as
     /// the recovery initial speed and, negated, as the velocity pair.
     /// </summary>
-    private static void ApplyHunterDownspikeParameters(HeroConfigNeedleforge targetConfig, HeroControllerConfig hunterConfig)
+    private static void ApplyHunterDownspikeParameters(HeroConfigNeedleforge targetConfig, HeroControllerConfig sourceConfig)
     {
-        if (hunterConfig == null) return;
+        if (sourceConfig == null) return;
 
         // For example, a speed of 30 gives an initial recovery speed of 30 and a velocity of (-30,
         // -30).
-        var speed = hunterConfig.downspikeSpeed;
+        var speed = sourceConfig.downspikeSpeed;
 
         targetConfig.SetDownspikeFields(
-            hunterConfig.downspikeAnticTime,
-            hunterConfig.downspikeTime,
-            hunterConfig.downspikeRecoveryTime,
-            hunterConfig.downspikeThrusts,
+            sourceConfig.downspikeAnticTime,
+            sourceConfig.downspikeTime,
+            sourceConfig.downspikeRecoveryTime,
+            sourceConfig.downspikeThrusts,
             speed,
             new Vector2(-speed, -speed),
             Vector2.zero,
-            hunterConfig.downspikeBurstEffect);
+            sourceConfig.downspikeBurstEffect);
     }
 
     // ====================================================================
