@@ -4,6 +4,7 @@ using System.Reflection;
 using BepInEx.Logging;
 using HutongGames.PlayMaker;
 using Needleforge.Data;
+using Silksong.FsmUtil;
 using TeamCherry.SharedUtils;
 using UnityEngine;
 
@@ -342,8 +343,7 @@ internal sealed class CrestComposerContext
     {
         // The prefix keeps variables distinct per crest, source and binding. For example, crest
         // "C", source "x" and variable "Slash" give "C_x_Slash".
-        FsmGameObject variable = Silksong.FsmUtil.FsmUtil.GetGameObjectVariable(
-            fsm,
+        FsmGameObject variable = fsm.GetGameObjectVariable(
             CrestData.name + "_" + sourceId + "_" + variableName);
         variable.Value = value;
         return variable;

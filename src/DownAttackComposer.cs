@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
+using HutongGames.PlayMaker;
 using Needleforge.Data;
+using Silksong.FsmUtil;
 using UnityEngine;
 
 namespace CrestComposition;
@@ -157,13 +159,12 @@ public sealed class DownAttackComposer
         }
 
         // ---- FSM EDIT ---------------------------------------------------
-        var customEventName = GetCustomDownSlashEventName();
         // BuildDownSlashFsm runs later, when the edit is applied. Both this registration and the
         // Custom case in ApplyDownAttack use GetCustomDownSlashEventName, so the two event names
         // always match.
-        heroConfig.SetCustomDownslash(customEventName, _context.GuardFsmEdit(
+        heroConfig.SetCustomDownslash(GetCustomDownSlashEventName(), _context.GuardFsmEdit(
             "down",
-            new HeroConfigNeedleforge.FsmEdit(BuildDownSlashFsm)));
+            BuildDownSlashFsm));
     }
 
     // ====================================================================
@@ -362,14 +363,14 @@ public sealed class DownAttackComposer
     /// </summary>
     private void BuildDownSlashFsm(
         PlayMakerFSM fsm,
-        HutongGames.PlayMaker.FsmState startState,
-        out HutongGames.PlayMaker.FsmState[] endStates)
+        FsmState startState,
+        out FsmState[] endStates)
     {
         // The endStates array is always empty. The copied branches leave through transitions into
         // the shared stop states.
-        endStates = Array.Empty<HutongGames.PlayMaker.FsmState>();
+        endStates = Array.Empty<FsmState>();
 
-        var copiedStates = new List<HutongGames.PlayMaker.FsmState>();
+        var copiedStates = new List<FsmState>();
 
         foreach (var info in VanillaCrestCatalog.All.Values)
         {
@@ -384,7 +385,7 @@ public sealed class DownAttackComposer
             if (!_clonedObjectsByCrest.TryGetValue(info.CrestType, out var clones))
                 continue;
 
-            var variableRemap = new Dictionary<string, HutongGames.PlayMaker.FsmGameObject>(StringComparer.Ordinal);
+            var variableRemap = new Dictionary<string, FsmGameObject>(StringComparer.Ordinal);
 
             foreach (var binding in info.DownAttackChildren)
             {
@@ -399,7 +400,7 @@ public sealed class DownAttackComposer
                 // "MyCrest_Witch_Slash".
                 var customVarName = $"{_crestData.name}_{info.CrestType}_{binding.FsmVariableName}";
 
-                var customVar = Silksong.FsmUtil.FsmUtil.GetGameObjectVariable(fsm, customVarName);
+                var customVar = fsm.GetGameObjectVariable(customVarName);
 
                 customVar.Value = clone;
                 // The key is the source FSM's variable name, which RebindObjectFields finds on the
@@ -430,25 +431,21 @@ public sealed class DownAttackComposer
 
             copiedStates.AddRange(branch.CopiedStates);
             
-            var dispatchEvent = GetDispatchEventName(info.CrestType);
-
-            Silksong.FsmUtil.FsmUtil.AddTransition(
-                startState,
-                dispatchEvent,
+            startState.AddTransition(
+                GetDispatchEventName(info.CrestType),
                 branch.EntryState.Name);
         }
 
         // This gives the start state a way to End when the dispatch event matches no transition.
-        Silksong.FsmUtil.FsmUtil.AddTransition(startState, "FINISHED", "End");
+        startState.AddTransition("FINISHED", "End");
 
         // _activeDownAttack is read each time the state is entered, so ApplyDownAttack switches
         // branches without rebuilding the FSM.
-        Silksong.FsmUtil.FsmUtil.AddMethod(startState, () =>
+        startState.AddMethod(() =>
         {
             // This produces, for example, "TO_Witch", the same name used for the transitions added
             // above.
-            var evtName = GetDispatchEventName(_activeDownAttack); 
-            fsm.Fsm.Event(evtName);
+            fsm.Fsm.Event(GetDispatchEventName(_activeDownAttack));
         });
 
         RegisterWitchCancelCleanup(fsm);
@@ -497,11 +494,11 @@ public sealed class DownAttackComposer
             return;
 
         // Without a "Cancel" state, no cleanup is added.
-        var cancel = Silksong.FsmUtil.FsmUtil.GetState(fsm, "Cancel");
+        var cancel = fsm.GetState("Cancel");
         if (cancel == null)
             return;
 
-        Silksong.FsmUtil.FsmUtil.AddMethod(cancel, () =>
+        cancel.AddMethod(() =>
         {
             if (clonedFollowup != null && clonedFollowup.activeSelf)
             {

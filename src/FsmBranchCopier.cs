@@ -6,6 +6,7 @@ using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using UnityEngine;
 using Silksong.FsmUtil;
+using Silksong.FsmUtil.Actions;
 
 namespace CrestComposition;
 
@@ -66,7 +67,7 @@ public static class FsmBranchCopier
         }
 
         // A missing entry state also returns null, so the entry lookup at the end can never miss.
-        if (FsmUtil.GetState(fsm, entryStateName) == null)
+        if (fsm.GetState(entryStateName) == null)
             return null;
 
         // Breadth-first discovery of the reachable states, stopping at the
@@ -87,7 +88,7 @@ public static class FsmBranchCopier
             var prefixedName = statePrefix + " " + originalName;
 
             // Reuse the copied state if it already exists
-            var copiedState = FsmUtil.GetState(fsm, prefixedName) ?? FsmUtil.CopyState(fsm, originalName, prefixedName);
+            var copiedState = fsm.GetState(prefixedName) ?? fsm.CopyState(originalName, prefixedName);
 
             // The map is keyed by original name, which is what the original transitions still
             // hold.
@@ -133,7 +134,7 @@ public static class FsmBranchCopier
         while (queue.Count > 0)
         {
             var stateName = queue.Dequeue();
-            var state = FsmUtil.GetState(fsm, stateName);
+            var state = fsm.GetState(stateName);
             // Targets that do not exist are skipped and not copied.
             if (state == null)
                 continue;
@@ -188,7 +189,7 @@ public static class FsmBranchCopier
             {
                 // Target lies outside the branch; resolve it to the existing
                 // state.
-                var targetState = FsmUtil.GetState(fsm, transition.ToState);
+                var targetState = fsm.GetState(transition.ToState);
                 // A target that does not exist is left unchanged.
                 if (targetState != null)
                 {
@@ -212,14 +213,14 @@ public static class FsmBranchCopier
         // edits.
         var hasLambda = Array.Exists(
             actions,
-            action => action is Silksong.FsmUtil.Actions.LambdaAction);
+            action => action is LambdaAction);
 
         if (!hasLambda)
             return;
 
         copiedState.Actions = Array.FindAll(
             actions,
-            action => action is not Silksong.FsmUtil.Actions.LambdaAction);
+            action => action is not LambdaAction);
 
         // The new action array is saved back into the state's serialized action data.
         copiedState.SaveActions();
