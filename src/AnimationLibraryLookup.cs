@@ -13,12 +13,12 @@ public static class AnimationLibraryLookup
     private static readonly FieldInfo? _animLookupField =
         typeof(tk2dSpriteAnimation).GetField(
             "lookup",
-            BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
+            InstanceFieldFlags);
 
     private static readonly FieldInfo? _animIsValidField =
         typeof(tk2dSpriteAnimation).GetField(
             "isValid",
-            BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
+            InstanceFieldFlags);
 
     /// <summary>
     /// AnimationInfo is a private nested type. If it or the lookup field cannot be found, the

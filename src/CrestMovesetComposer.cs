@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Needleforge.Data;
 using UnityEngine;
 using BepInEx.Logging;

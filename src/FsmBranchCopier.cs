@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
@@ -290,9 +289,7 @@ public static class FsmBranchCopier
              type != null && type != typeof(object) && type != typeof(FsmStateAction);
              type = type.BaseType!)
         {
-            foreach (var field in type.GetFields(
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic |
-                BindingFlags.DeclaredOnly))
+            foreach (var field in type.GetFields(InstanceFieldFlags | BindingFlags.DeclaredOnly))
             {
                 var value = field.GetValue(target);
                 if (value == null)

@@ -125,7 +125,7 @@ public static class FsmBranchSelfCheck
             // type between the action class and FsmStateAction. Fields declared on FsmStateAction
             // itself are not walked.
             foreach (FieldInfo field in type.GetFields(
-                BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
+                BindingFlags.DeclaredOnly | InstanceFieldFlags))
             {
                 object value = field.GetValue(action);
                 if (value == null) continue;

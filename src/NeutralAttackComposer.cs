@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BepInEx.Logging;
 using HutongGames.PlayMaker;
 using Needleforge.Data;
 using Silksong.FsmUtil;
